@@ -50,17 +50,23 @@ public class LauncherTests
         return exe;
     }
 
-    // The update server stand-in: Python's static file server over the folder, on this machine.
-    private static Process Serve(string folder, out string url)
+    // Runs the Launcher with --check-only against the update server stand-in: Python's static file
+    // server over the folder, on this machine.
+    private static int RunServed(string exe, string folder)
     {
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        Process server = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + port + " --directory \"" + folder + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-        Programs.Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 20);
-        url = "http://127.0.0.1:" + port + "/";
-        return server;
+        using (Process server = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + port + " --directory \"" + folder + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+        {
+            try
+            {
+                Programs.Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 20);
+                return Programs.Run(exe, "--check-only", Path.GetDirectoryName(exe), "http://127.0.0.1:" + port + "/");
+            }
+            finally { server.Kill(); }
+        }
     }
 
     [Fact]
@@ -123,12 +129,8 @@ public class LauncherTests
     [Fact]
     public void ANewerSignedWorkerFromTheServerIsInstalledAndRun()
     {
-        string exe = SeededLauncher(), root = Path.GetDirectoryName(exe), url;
-        using (Process server = Serve(Path.Combine(Programs.Bin, "feed-1.1.0.0"), out url))
-        {
-            try { Assert.Equal(0, Programs.Run(exe, "--check-only", root, url)); }
-            finally { server.Kill(); }
-        }
+        string exe = SeededLauncher(), root = Path.GetDirectoryName(exe);
+        Assert.Equal(0, RunServed(exe, Path.Combine(Programs.Bin, "feed-1.1.0.0")));
         Assert.True(File.Exists(Path.Combine(root, "updaters", "1.1.0.0", "Updater.exe")));
         string log = File.ReadAllText(Path.Combine(root, "update.log"));
         Assert.Contains("Host: Installed updater 1.1.0.0", log);
@@ -138,18 +140,14 @@ public class LauncherTests
     [Fact]
     public void AManifestChangedAfterSigningInstallsNothingAndTheCurrentWorkerRuns()
     {
-        string exe = SeededLauncher(), root = Path.GetDirectoryName(exe), feed = Programs.NewFolder(), url;
+        string exe = SeededLauncher(), root = Path.GetDirectoryName(exe), feed = Programs.NewFolder();
         foreach (string file in Directory.GetFiles(Path.Combine(Programs.Bin, "feed-1.1.0.0"))) File.Copy(file, Path.Combine(feed, Path.GetFileName(file)));
         WorkerManifest latest = new JavaScriptSerializer().Deserialize<WorkerManifest>(File.ReadAllText(Path.Combine(feed, "latest.json")));
         latest.sha256 = new string('0', 64);
         File.WriteAllText(Path.Combine(feed, "latest.json"), new JavaScriptSerializer().Serialize(latest));
         File.Delete(Path.Combine(root, "update.log"));
 
-        using (Process server = Serve(feed, out url))
-        {
-            try { Assert.Equal(0, Programs.Run(exe, "--check-only", root, url)); }
-            finally { server.Kill(); }
-        }
+        Assert.Equal(0, RunServed(exe, feed));
         Assert.False(Directory.Exists(Path.Combine(root, "updaters", "1.1.0.0")));
         string log = File.ReadAllText(Path.Combine(root, "update.log"));
         Assert.Contains("Updater update unavailable: Invalid worker signature", log);

@@ -60,6 +60,7 @@ public class SetupTests
         int result = -1;
         Thread ui = new Thread(() => result = (int)main.Invoke(null, new object[] { new string[0] }));
         ui.SetApartmentState(ApartmentState.STA);
+        ui.IsBackground = true;
         ui.Start();
         Form form = null;
         Programs.Until(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null && form.IsHandleCreated, 60);
