@@ -67,7 +67,7 @@ static class UpdateHost {
   string stage=Path.Combine(Workers,"stage-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);try{string exe=Path.Combine(stage,"Updater.exe");File.WriteAllBytes(exe,data);File.WriteAllText(Path.Combine(stage,"manifest.json"),raw,new UTF8Encoding(false));if(FileVersionInfo.GetVersionInfo(exe).FileVersion!=m.version||!Probe(exe))throw new InvalidDataException("Worker probe failed");
    // An existing but invalid version folder is moved aside rather than deleted so the final move
    // can take its name; the finally removes the stage on any failure.
-   if(Directory.Exists(final)){string old=Path.Combine(Workers,"invalid-"+Guid.NewGuid().ToString("N"));Directory.Move(final,old);}Directory.Move(stage,final);Log("Installed updater "+m.version);return Path.Combine(final,"Updater.exe");}finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}}
+   if(Directory.Exists(final))Directory.Move(final,Path.Combine(Workers,"invalid-"+Guid.NewGuid().ToString("N")));Directory.Move(stage,final);Log("Installed updater "+m.version);return Path.Combine(final,"Updater.exe");}finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}}
  /// <summary>
  /// Highest version first, returning the first one that both validates and passes its probe.
  /// </summary>
@@ -83,11 +83,11 @@ static class UpdateHost {
     Directory.CreateDirectory(Workers);
     string exe=Best();
     // Falls back to the embedded seed only when no installed worker is usable.
-    if(exe==null){string seedRaw=Encoding.UTF8.GetString(Resource("GarroNia.SeedManifest"));WorkerManifest seed=Parse(seedRaw);exe=Install(seed,Resource("GarroNia.SeedWorker"),seedRaw);}
+    if(exe==null){string seedRaw=Encoding.UTF8.GetString(Resource("GarroNia.SeedManifest"));exe=Install(Parse(seedRaw),Resource("GarroNia.SeedWorker"),seedRaw);}
     // Update failures are logged and ignored so the current worker still runs; the current version
     // comes from its folder name.
-    try{string raw=Encoding.UTF8.GetString(Fetch("latest.json",32768,-1));WorkerManifest latest=Parse(raw);Version curVersion=new Version(Path.GetFileName(Path.GetDirectoryName(exe)));
-     if(new Version(latest.version)>curVersion){exe=Install(latest,Fetch(latest.file,latest.bytes,latest.bytes),raw);}}catch(Exception ex){Log("Updater update unavailable: "+ex.Message);}
+    try{string raw=Encoding.UTF8.GetString(Fetch("latest.json",32768,-1));WorkerManifest latest=Parse(raw);
+     if(new Version(latest.version)>new Version(Path.GetFileName(Path.GetDirectoryName(exe)))){exe=Install(latest,Fetch(latest.file,latest.bytes,latest.bytes),raw);}}catch(Exception ex){Log("Updater update unavailable: "+ex.Message);}
     using(var p=Process.Start(new ProcessStartInfo(exe,check?"--check-only":""){UseShellExecute=false,WorkingDirectory=Root})){if(p==null)throw new IOException("Cannot start updater");p.WaitForExit();return p.ExitCode;}}
    catch(Exception ex){Log("Host failure: "+ex.Message);if(!check)MessageBox.Show(ex.Message,"GarroNia");return 2;}finally{if(owned)mutex.ReleaseMutex();}}}
 }
